@@ -107,7 +107,7 @@ namespace CorretorOrtografico
 
         public static SpellingWord WordAt(string source, int position, bool ending)
         {
-            string masked = Mask(source); if (masked.Length == 0) return null;
+            string masked = Mask(source); if (masked.Length == 0 || (ending && position <= 0)) return null;
             // Position is clamped into the text; ending moves one left to the character before the
             // caret.
             int start = Math.Max(0, Math.Min(position - (ending ? 1 : 0), masked.Length - 1));

@@ -54,7 +54,7 @@ namespace WebAccess
                 var janelaApp = NovaJanelaAplicativo(app);
                 // An app window returns before the session and start-page logic, so no ordinary
                 // tabs are opened. PrepararIaAoAbrir is also never honoured on this path.
-                janelaApp.Shown += delegate { janelaApp.BeginInvoke(new Action(() => PrimeiraExibicao(janelaApp))); };
+                janelaApp.BeginInvoke(new Action(() => PrimeiraExibicao(janelaApp)));
                 return;
             }
             var enderecos = new List<string>();
@@ -66,8 +66,9 @@ namespace WebAccess
             else enderecos.Add(Config.AoAbrir == 2 ? "about:blank" : Config.PaginaInicial);
 
             var primeira = NovaJanela(enderecos, anonimo);
-            // As perguntas iniciais esperam a primeira exibição da janela.
-            primeira.Shown += delegate { primeira.BeginInvoke(new Action(() => PrimeiraExibicao(primeira))); };
+            // As perguntas iniciais esperam a primeira exibição da janela: a janela já foi mostrada
+            // e a chamada fica na fila até o laço de mensagens começar.
+            primeira.BeginInvoke(new Action(() => PrimeiraExibicao(primeira)));
             if (Config.PrepararIaAoAbrir) Ia.PrepararEmSegundoPlano();
         }
 
@@ -427,7 +428,7 @@ namespace WebAccess
             foreach (var janela in Janelas.ToArray()) janela.AtualizarMenus();
         }
 
-        public void ConfiguracoesAlteradas(bool reiniciarMotor)
+        public void ConfiguracoesAlteradas(bool reiniciarMotor = false)
         {
             SalvarConfiguracoes();
             if (Ajuda != null) { Ajuda.UseDefaultHints = Config.DicasGenericas; Ajuda.Options.Normalize(); }

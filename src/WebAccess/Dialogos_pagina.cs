@@ -44,14 +44,13 @@ namespace WebAccess
                                 }
                                 break;
                             case CoreWebView2ScriptDialogKind.Prompt:
-                                using (JanelaTexto caixa = new JanelaTexto("Pergunta de " + origem,
-                                    e.Message, e.DefaultText, false))
+                                using (JanelaPedirTexto caixa = new JanelaPedirTexto(e.Message, "Pergunta de " + origem, e.DefaultText))
                                 {
                                     if (caixa.ShowDialog(janela) == DialogResult.OK)
                                     {
                                         // ResultText must be set before Accept so the page
                                         // receives the typed text.
-                                        e.ResultText = caixa.Valor;
+                                        e.ResultText = caixa.Texto;
                                         e.Accept();
                                     }
                                 }

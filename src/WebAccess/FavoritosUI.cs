@@ -247,8 +247,8 @@ namespace WebAccess {
         void Editar() {
             var f = Atual; if (f == null || Raiz(f)) { App.Atual.Anunciar("Esta pasta não pode ser editada.", true); return; }
             if (f.Pasta) {
-                using (var d = new JanelaTexto("Renomear pasta", "Novo nome da pasta:", f.Titulo, false))
-                    if (d.ShowDialog(this) == DialogResult.OK && d.Valor.Trim().Length > 0) { f.Titulo = d.Valor.Trim(); App.Atual.Dados.SalvarFavoritos(); }
+                using (var d = new JanelaPedirTexto("Novo nome da pasta:", "Renomear pasta", f.Titulo))
+                    if (d.ShowDialog(this) == DialogResult.OK && d.Texto.Trim().Length > 0) { f.Titulo = d.Texto.Trim(); App.Atual.Dados.SalvarFavoritos(); }
             } else using (var d = new JanelaEditarFavorito(f.Titulo, f.Url)) d.ShowDialog(this);
             // The tree is rebuilt and the edited item selected again. This happens even if the
             // dialog was cancelled, so the labels always reflect the current data.
@@ -259,9 +259,9 @@ namespace WebAccess {
             // A selected link places the new folder beside it, in the link's parent. If PaiDe
             // returns null, the line further down falls back to the favorites bar.
             Favorito destino = sel != null ? (sel.Pasta ? sel : PastaFavorito.PaiDe(sel)) : App.Atual.Dados.Favoritos.Barra;
-            using (var d = new JanelaTexto("Nova pasta", "Nome da nova pasta:", "Nova pasta", false)) {
-                if (d.ShowDialog(this) != DialogResult.OK || d.Valor.Trim().Length == 0) return;
-                var nova = Favorito.NovaPasta(d.Valor.Trim());
+            using (var d = new JanelaPedirTexto("Nome da nova pasta:", "Nova pasta", "Nova pasta")) {
+                if (d.ShowDialog(this) != DialogResult.OK || d.Texto.Trim().Length == 0) return;
+                var nova = Favorito.NovaPasta(d.Texto.Trim());
                 (destino ?? App.Atual.Dados.Favoritos.Barra).Itens.Add(nova);
                 App.Atual.Dados.SalvarFavoritos();
                 Preencher(nova);

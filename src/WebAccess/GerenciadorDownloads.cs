@@ -115,7 +115,7 @@ namespace WebAccess
                     Itens.Insert(0, item);
 
                     var op = e.DownloadOperation;
-                    long ultimoAviso = 0;
+                    int ultimoAviso = 0;
                     op.BytesReceivedChanged += (a, b) =>
                     {
                         item.Recebidos = Convert.ToInt64(op.BytesReceived);

@@ -673,7 +673,7 @@ namespace WebAccess
             return m == null || !m.TryGetValue(chave, out v) || v == null ? "" : Convert.ToString(v);
         }
 
-        public static bool Logico(Dictionary<string, object> m, string chave, bool padrao)
+        public static bool Logico(Dictionary<string, object> m, string chave, bool padrao = false)
         {
             object v;
             // Only a real JSON boolean counts. The string "true" or the number 1 falls back to

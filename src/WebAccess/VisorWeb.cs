@@ -164,7 +164,7 @@ namespace WebAccess
             controlador.MoveFocusRequested += (s, e) => FocoSaindo?.Invoke(this, e);
         }
 
-        public void FocarPagina(CoreWebView2MoveFocusReason motivo)
+        public void FocarPagina(CoreWebView2MoveFocusReason motivo = CoreWebView2MoveFocusReason.Programmatic)
         {
             // Increments even when the method returns early, so every request cancels older
             // pending restores.

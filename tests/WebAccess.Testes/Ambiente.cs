@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+namespace WebAccess.Testes
+{
+    /// <summary>Pastas de dados próprias dos testes, e a App que as janelas consomem.</summary>
+    internal static class Ambiente
+    {
+        private static readonly object trava = new object();
+        private static App app;
+
+        public static App Preparar()
+        {
+            lock (trava)
+            {
+                if (app != null) return app;
+                string raiz = Path.Combine(Path.GetTempPath(), "webaccess-testes-" + Guid.NewGuid().ToString("N"));
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(raiz, "dados"));
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(raiz, "config"));
+                Environment.SetEnvironmentVariable("HOME", raiz);
+                return app = new App();
+            }
+        }
+    }
+}
