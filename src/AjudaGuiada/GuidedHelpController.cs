@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace AjudaGuiada
@@ -109,7 +110,7 @@ namespace AjudaGuiada
 
         private void WatchFocus()
         {
-            Control focused = Form.ActiveForm;
+            Control focused = Form.ActiveForm ?? Application.OpenForms.Cast<Form>().LastOrDefault(f => f.ContainsFocus);
             while (focused is ContainerControl container && container.ActiveControl != null) focused = container.ActiveControl;
             if (focused == lastFocus) return;
             lastFocus = focused;

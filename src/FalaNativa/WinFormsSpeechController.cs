@@ -132,7 +132,7 @@ namespace FalaNativa
 
         private void WatchFocus()
         {
-            var form = Form.ActiveForm;
+            var form = Form.ActiveForm ?? Application.OpenForms.Cast<Form>().LastOrDefault(f => f.ContainsFocus);
             Control focused = form;
             while (focused is ContainerControl container && container.ActiveControl != null) focused = container.ActiveControl;
             if (focused == null || focused == lastFocus) return;
