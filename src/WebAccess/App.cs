@@ -270,14 +270,11 @@ namespace WebAccess
             if (janela == null) return;
             try { janela.BeginInvoke(new Action(() =>
             {
-                // "--app=" is six characters. For example, "--app=abc" gives "abc". This option
-                // takes priority over every other argument.
-                var aplicativo = argumentos.Where(a => a.StartsWith("--app=", StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(6)).FirstOrDefault();
+                // "--app=" takes priority over every other argument. The first argument without
+                // "--" is the address; if there is none, the list stays null and NovaJanela falls
+                // back to the start page.
+                var (endereco, anonimo, aplicativo) = LerArgumentos(argumentos);
                 if (aplicativo != null) { AbrirAplicativo(aplicativo); return; }
-                bool anonimo = argumentos.Any(a => a == "--anonimo");
-                // The first argument without "--" is the address. If there is none, the list stays
-                // null and NovaJanela falls back to the start page.
-                var endereco = argumentos.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal));
                 var lista = endereco == null ? null : new[] { endereco };
                 if (anonimo) { NovaJanela(lista, true); return; }
                 var normal = Janelas.LastOrDefault(x => !x.Anonima && x.Aplicativo == null && !x.IsDisposed);

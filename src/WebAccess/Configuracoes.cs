@@ -111,25 +111,39 @@ namespace WebAccess
     /// <summary>As configurações em configuracoes.json, na pasta de dados.</summary>
     internal sealed class ArmazenamentoConfiguracoes
     {
-        private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         public Configuracoes Atual { get; private set; } = new Configuracoes();
         private static string Arquivo { get { return Pastas.Arquivo("configuracoes.json"); } }
 
         /// <summary>Um arquivo ausente ou danificado dá os valores padrão.</summary>
         public void Carregar()
         {
-            try { Atual = File.Exists(Arquivo) ? json.Deserialize<Configuracoes>(File.ReadAllText(Arquivo, Encoding.UTF8)) ?? new Configuracoes() : new Configuracoes(); }
-            catch (Exception) { Atual = new Configuracoes(); }
+            Atual = ArquivoJson.Ler<Configuracoes>(Arquivo) ?? new Configuracoes();
             if (Atual.Fala == null) Atual.Fala = new SpeechSettings();
             if (Atual.Ajuda == null) Atual.Ajuda = new GuidedHelpOptions();
             Atual.Ajuda.Normalize();
         }
 
-        public void Salvar()
+        public void Salvar() { ArquivoJson.Gravar(Arquivo, Atual); }
+    }
+
+    /// <summary>Os arquivos JSON da pasta de dados: configurações, favoritos e histórico.</summary>
+    internal static class ArquivoJson
+    {
+        private static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+
+        /// <summary>Null quando o arquivo falta ou está danificado.</summary>
+        public static T Ler<T>(string arquivo) where T : class
         {
-            string tmp = Arquivo + ".novo";
-            File.WriteAllText(tmp, json.Serialize(Atual), new UTF8Encoding(false));
-            if (File.Exists(Arquivo)) File.Replace(tmp, Arquivo, null); else File.Move(tmp, Arquivo);
+            try { return File.Exists(arquivo) ? json.Deserialize<T>(File.ReadAllText(arquivo, Encoding.UTF8)) : null; }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>Grava num arquivo ao lado e troca, para uma gravação interrompida não estragar o anterior.</summary>
+        public static void Gravar(string arquivo, object dados)
+        {
+            string tmp = arquivo + ".novo";
+            File.WriteAllText(tmp, json.Serialize(dados), new UTF8Encoding(false));
+            if (File.Exists(arquivo)) File.Replace(tmp, arquivo, null); else File.Move(tmp, arquivo);
         }
     }
 

@@ -13,6 +13,7 @@ namespace WebAccess
     internal static class CorretorPaginas
     {
         private static SpellCheckOptions opcoes;
+        private static WindowsSpeller dicionario;
         private static SpellChecker corretor;
 
         private static SpellChecker Corretor
@@ -23,7 +24,8 @@ namespace WebAccess
                 {
                     opcoes = new SpellCheckOptions();
                     opcoes.Notification += (texto, importante) => App.Atual.Anunciar(texto, importante);
-                    corretor = new SpellChecker(opcoes, null, Pastas.Arquivo("dicionario.txt"));
+                    dicionario = new WindowsSpeller();
+                    corretor = new SpellChecker(opcoes, dicionario, Pastas.Arquivo("dicionario.txt"));
                 }
                 // Turned on and off with the settings, read at every use.
                 opcoes.Enabled = App.Atual.Config.CorretorOrtografico && (!NvdaAtivo || App.Atual.Config.CorretorComNvda);
@@ -37,7 +39,7 @@ namespace WebAccess
         }
 
         /// <summary>Há um dicionário de português para conferir.</summary>
-        public static bool Disponivel { get { return Corretor.Available || !opcoes.Enabled && new WindowsSpeller().Available; } }
+        public static bool Disponivel { get { return Corretor != null && dicionario.Available; } }
 
         public static bool Ligado { get { return Corretor.Available; } }
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
-using System.Web.Script.Serialization;
 
 namespace WebAccess
 {
@@ -50,7 +47,6 @@ namespace WebAccess
     internal sealed class DadosNavegacao
     {
         private const int LimiteHistorico = 10000;
-        private static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         public ArvoreFavoritos Favoritos { get; private set; } = new ArvoreFavoritos();
         public Historico Historico { get; private set; } = new Historico();
         public event Action FavoritosAlterados;
@@ -61,30 +57,17 @@ namespace WebAccess
 
         public void Carregar()
         {
-            Favoritos = Ler<ArvoreFavoritos>(ArquivoFavoritos) ?? new ArvoreFavoritos();
-            Historico = Ler<Historico>(ArquivoHistorico) ?? new Historico();
-        }
-
-        private static T Ler<T>(string arquivo) where T : class
-        {
-            try { return File.Exists(arquivo) ? json.Deserialize<T>(File.ReadAllText(arquivo, Encoding.UTF8)) : null; }
-            catch (Exception) { return null; }
-        }
-
-        private static void Gravar(string arquivo, object dados)
-        {
-            string tmp = arquivo + ".novo";
-            File.WriteAllText(tmp, json.Serialize(dados), new UTF8Encoding(false));
-            if (File.Exists(arquivo)) File.Replace(tmp, arquivo, null); else File.Move(tmp, arquivo);
+            Favoritos = ArquivoJson.Ler<ArvoreFavoritos>(ArquivoFavoritos) ?? new ArvoreFavoritos();
+            Historico = ArquivoJson.Ler<Historico>(ArquivoHistorico) ?? new Historico();
         }
 
         public void SalvarFavoritos()
         {
-            Gravar(ArquivoFavoritos, Favoritos);
+            ArquivoJson.Gravar(ArquivoFavoritos, Favoritos);
             FavoritosAlterados?.Invoke();
         }
 
-        public void SalvarHistorico() { Gravar(ArquivoHistorico, Historico); }
+        public void SalvarHistorico() { ArquivoJson.Gravar(ArquivoHistorico, Historico); }
 
         /// <summary>Esquema e host em minúsculas, sem o fragmento (#) e sem a barra final.</summary>
         public static string NormalizarEndereco(string endereco)
@@ -158,8 +141,7 @@ namespace WebAccess
         /// <summary>Tira o favorito (ou a pasta) de onde estiver.</summary>
         public void RemoverFavorito(Favorito favorito)
         {
-            if (favorito != null) Remover(Favoritos.Barra, favorito);
-            if (favorito != null) Remover(Favoritos.Outros, favorito);
+            if (favorito != null && !Remover(Favoritos.Barra, favorito)) Remover(Favoritos.Outros, favorito);
         }
 
         private static bool Remover(Favorito pasta, Favorito alvo)

@@ -22,6 +22,7 @@ namespace WebAccess
         /// <summary>O endereço, --anonimo e --app=ID da linha de comando, como a App os lê.</summary>
         public static (string url, bool anonimo, string aplicativo) LerArgumentos(string[] argumentos)
         {
+            // "--app=" is six characters: "--app=abc" gives "abc".
             string aplicativo = argumentos.Where(a => a.StartsWith("--app=", StringComparison.OrdinalIgnoreCase)).Select(a => a.Substring(6)).FirstOrDefault();
             return (argumentos.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)), argumentos.Any(a => a == "--anonimo"), aplicativo);
         }
