@@ -148,7 +148,7 @@ namespace WebAccess
                         if (!resposta.IsSuccessStatusCode) throw new InvalidOperationException(Guia.Texto(dados, "error"));
                         string descricao = Guia.Texto(dados, "response").Trim();
                         if (descricao.Length == 0) throw new InvalidOperationException("o modelo não devolveu texto");
-                        return new ResultadoIa { Texto = descricao, Modelo = modelo, UsouReserva = modelo != modelos[0] && modelo == cfg.ModeloReserva };
+                        return new ResultadoIa { Texto = descricao, Modelo = modelo, UsouReserva = modelo != cfg.ModeloPrincipal };
                     }
                 }
                 catch (Exception erro) { ultimo = erro is OperationCanceledException ? new TimeoutException("o tempo limite acabou") : erro; UltimoProblema = ultimo.Message; }

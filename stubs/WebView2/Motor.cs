@@ -51,7 +51,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Controller
     {
-        readonly Control pai;
         readonly Superficie superficie;
         readonly Teclado teclado;
         double zoom = 1;
@@ -59,12 +58,12 @@ namespace Microsoft.Web.WebView2.Core
 
         internal CoreWebView2Controller(Control pai, CoreWebView2Profile perfil)
         {
-            this.pai = pai;
             superficie = new Superficie(this);
             CoreWebView2 = new CoreWebView2(this, perfil);
             pai.Controls.Add(superficie);
-            pai.LostFocus += PaiPerdeuFoco;
-            teclado = new Teclado(this, pai);
+            superficie.GotFocus += (s, e) => { focado = true; GotFocus?.Invoke(this, null); };
+            superficie.LostFocus += (s, e) => { focado = false; LostFocus?.Invoke(this, null); };
+            teclado = new Teclado(this, superficie);
             Application.AddMessageFilter(teclado);
         }
 
@@ -83,12 +82,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<object> LostFocus;
         public event EventHandler<CoreWebView2MoveFocusRequestedEventArgs> MoveFocusRequested;
 
-        /// <summary>The page takes the focus inside the host window, which must hold the keyboard.</summary>
+        /// <summary>The page's own window takes the focus from the host, as the engine's window does.</summary>
         public void MoveFocus(CoreWebView2MoveFocusReason reason)
         {
-            if (focado || !pai.Focused) return;
-            focado = true;
-            GotFocus?.Invoke(this, null);
+            if (!focado) superficie.Focus();
         }
 
         public void NotifyParentWindowPositionChanged() { }
@@ -97,15 +94,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             CoreWebView2.Parar();
             Application.RemoveMessageFilter(teclado);
-            pai.LostFocus -= PaiPerdeuFoco;
             if (!superficie.IsDisposed) superficie.Dispose();
-        }
-
-        void PaiPerdeuFoco(object s, EventArgs e)
-        {
-            if (!focado) return;
-            focado = false;
-            LostFocus?.Invoke(this, null);
         }
 
         internal Superficie Janela { get { return superficie; } }
@@ -122,14 +111,14 @@ namespace Microsoft.Web.WebView2.Core
     {
         const int WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105;
         readonly CoreWebView2Controller dono;
-        readonly Control pai;
+        readonly Control janela;
         readonly HashSet<Keys> presas = new HashSet<Keys>();
 
-        public Teclado(CoreWebView2Controller dono, Control pai) { this.dono = dono; this.pai = pai; }
+        public Teclado(CoreWebView2Controller dono, Control janela) { this.dono = dono; this.janela = janela; }
 
         public bool PreFilterMessage(ref Message m)
         {
-            if (m.Msg < WM_KEYDOWN || m.Msg > WM_SYSKEYUP || pai.IsDisposed || !pai.IsHandleCreated || m.HWnd != pai.Handle) return false;
+            if (m.Msg < WM_KEYDOWN || m.Msg > WM_SYSKEYUP || janela.IsDisposed || !janela.IsHandleCreated || m.HWnd != janela.Handle) return false;
             var codigo = (Keys)(m.WParam.ToInt64() & 0xFFFF);
             bool solta = m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP;
             bool sistema = m.Msg == WM_SYSKEYDOWN || m.Msg == WM_SYSKEYUP || (Control.ModifierKeys & Keys.Alt) != 0;
@@ -157,9 +146,9 @@ namespace Microsoft.Web.WebView2.Core
         public Superficie(CoreWebView2Controller dono)
         {
             this.dono = dono;
-            SetStyle(ControlStyles.Selectable, false);
-            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            SetStyle(ControlStyles.Selectable | ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
             TabStop = false;
+            AccessibleRole = AccessibleRole.Client;
             BackColor = Color.White;
         }
 
@@ -178,7 +167,7 @@ namespace Microsoft.Web.WebView2.Core
 
         protected override void OnPaint(PaintEventArgs e) { Desenhar(e.Graphics, ClientSize); }
 
-        /// <summary>A click on the page gives the host window the keyboard.</summary>
+        /// <summary>A click on the page goes through the host window, which hands the focus to the page.</summary>
         protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); Parent.Focus(); }
     }
 
