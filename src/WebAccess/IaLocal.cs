@@ -55,7 +55,7 @@ namespace WebAccess
             {
                 var u = new Uri(Endereco);
                 using (var tcp = new TcpClient())
-                    return tcp.ConnectAsync(u.Host, u.Port).Wait(300) && tcp.Connected;
+                    return tcp.ConnectAsync(u.Host, u.Port).Wait(1000) && tcp.Connected;
             }
             catch (Exception) { return false; }
         }
