@@ -50,7 +50,10 @@ namespace WebAccess
             }
             catch (Exception) { }
             if (areaDeTrabalho) app.Atalhos.Add(CriarAtalho(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), app));
-            if (menuIniciar) app.Atalhos.Add(CriarAtalho(Environment.GetFolderPath(Environment.SpecialFolder.Programs), app));
+            // Fora do Windows não há menu Iniciar: o menu de programas lê ~/.local/share/applications.
+            string programas = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            if (programas.Length == 0) programas = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "applications");
+            if (menuIniciar) app.Atalhos.Add(CriarAtalho(programas, app));
             App.Atual.Config.Aplicativos.Add(app);
             App.Atual.SalvarConfiguracoes();
             return app;
