@@ -255,7 +255,7 @@ namespace WebAccess
         {
             this.janela = janela;
             Text = "Extensões";
-            ClientSize = new Size(560, 340);
+            ClientSize = new Size(660, 340);
             Button adicionar = Botao("&Adicionar de uma pasta...");
             Button alternar = Botao("A&tivar ou desativar");
             Button remover = Botao("&Remover");
