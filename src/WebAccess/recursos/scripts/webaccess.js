@@ -35,17 +35,42 @@
     alvo.focus(); alvo.scrollIntoView({ block: 'center' });
   }
   document.addEventListener('focusin', function (e) { anunciarFoco(e.target); }, true);
+  var insert = false;
   document.addEventListener('keydown', function (e) {
     eventos.push({ tipo: 'keydown', tecla: e.key.length === 1 ? 'caractere' : e.key, hora: Date.now() }); if (eventos.length > 160) eventos.shift();
+    if (e.key === 'Insert') { insert = true; return; }
     if (e.ctrlKey && !e.altKey && /^[ldt]$/i.test(e.key)) { enviar({ t: 'tecla', k: String(e.keyCode), ctrl: true, alt: false, shift: e.shiftKey }); return; }
+    // Insert é o modificador de leitor de telas: Insert+F7 lista os elementos, Insert+T lê o título.
+    if (insert && (e.key === 'F7' || /^t$/i.test(e.key))) { e.preventDefault(); enviar({ t: e.key === 'F7' ? 'listaElementos' : 'lerTitulo' }); return; }
+    if (e.altKey && e.key === 'ArrowDown' && editavel(e.target) && document.querySelector('input[type=password][aria-description]')) { e.preventDefault(); enviar({ t: 'escolherConta' }); return; }
+    if (cfg.fala && cfg.eco && editavel(e.target) && e.key.length === 1 && e.target.type !== 'password') falar(e.key, true);
     if (!cfg.fala || edicao || !cfg.navRapida || e.ctrlKey || e.altKey || e.metaKey) return;
     var letra = e.key.toUpperCase();
     if (seletores[letra]) { e.preventDefault(); ir(letra, e.shiftKey); }
   }, true);
   document.addEventListener('keyup', function (e) {
-    if (!cfg.corretor || !editavel(e.target) || !/^[ .,;:!?]$/.test(e.key)) return;
+    if (e.key === 'Insert') insert = false;
+    if (!editavel(e.target) || e.target.type === 'password' || !/^[ .,;:!?]$/.test(e.key)) return;
     var v = e.target.value || e.target.textContent || '', m = /([\wÀ-ÿ'-]+)[ .,;:!?]$/.exec(v.slice(0, e.target.selectionStart || v.length));
-    if (m) enviar({ t: 'ortografia', texto: m[1] });
+    if (m && cfg.fala && cfg.ecoPalavras) falar(m[1], true);
+    if (m && cfg.corretor) enviar({ t: 'ortografia', texto: m[1] });
+  }, true);
+  // Regiões vivas (com a fala nativa), respostas de IA em conversas e legendas de vídeo.
+  var chat = '[data-message-author-role=assistant],.model-response,.font-claude-message', espera = 0, legendaAnterior = '';
+  new MutationObserver(function (ms) {
+    ms.forEach(function (m) {
+      var novo = m.addedNodes && m.addedNodes[0], el = novo && novo.nodeType === 1 ? novo : m.target.nodeType === 1 ? m.target : m.target.parentElement; if (!el) return;
+      var viva = el.closest('[aria-live]:not([aria-live=off]),[role=alert],[role=status]'), resposta = el.closest(chat), legenda = el.closest('.ytp-caption-segment,.vjs-text-track-display');
+      if (viva && cfg.fala && viva.id !== '__webaccess_aviso' && texto(viva)) enviar({ t: 'anunciar', texto: texto(viva), interromper: viva.getAttribute('aria-live') === 'assertive' || viva.getAttribute('role') === 'alert' });
+      if (resposta && cfg.chat) { clearTimeout(espera); espera = setTimeout(function () { enviar({ t: 'chat', texto: texto(resposta), pedido: false, interromper: false }); }, 1500); }
+      if (legenda && cfg.legendas && texto(legenda) !== legendaAnterior) { legendaAnterior = texto(legenda); enviar({ t: 'legenda', texto: legendaAnterior }); }
+    });
+  }).observe(document.documentElement, { childList: true, subtree: true, characterData: true });
+  document.addEventListener('play', function (e) {
+    var faixas = e.target.textTracks; if (!cfg.legendas || !faixas || !faixas.length || faixas[0].mode !== 'disabled') return;
+    faixas[0].mode = 'hidden';
+    faixas[0].addEventListener('cuechange', function () { var c = this.activeCues; if (c && c.length) enviar({ t: 'legenda', texto: c[0].text }); });
+    enviar({ t: 'legendasAtivadas' });
   }, true);
   document.addEventListener('submit', function (e) {
     var senha = e.target.querySelector('input[type=password]'), usuario = e.target.querySelector('input[type=email],input[type=text]');
