@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 
 namespace WebAccess
 {
@@ -51,54 +49,26 @@ namespace WebAccess
     }
 
     /// <summary>Escolher um emoji por categoria ou pelo nome (Ctrl+Alt+I).</summary>
-    internal sealed class EmojiDialog : FormularioBase
+    internal sealed class EmojiDialog : JanelaDeEscolha
     {
         private readonly EmojiCatalog catalogo;
-        private readonly ComboBox categoria = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, AccessibleName = "Categoria" };
-        private readonly TextBox busca = new TextBox { Width = 300, AccessibleName = "Buscar pelo nome" };
-        private readonly ListBox lista = new ListBox { Width = 440, Height = 240, AccessibleName = "Emojis" };
         public string SelectedGlyph { get; private set; }
         public string SelectedDescription { get; private set; }
 
         public EmojiDialog(EmojiCatalog catalogo)
+            : base("Inserir emoji", new[] { "&Categoria:", "&Buscar pelo nome:", "&Emojis:" }, "&Inserir", catalogo.Categories)
         {
             this.catalogo = catalogo;
-            Text = "Inserir emoji";
-            ClientSize = new Size(480, 420);
-            categoria.Items.AddRange(catalogo.Categories.ToArray());
-            var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
-            miolo.Controls.Add(new Label { Text = "&Categoria:", AutoSize = true });
-            miolo.Controls.Add(categoria);
-            miolo.Controls.Add(new Label { Text = "&Buscar pelo nome:", AutoSize = true });
-            miolo.Controls.Add(busca);
-            miolo.Controls.Add(new Label { Text = "&Emojis:", AutoSize = true });
-            miolo.Controls.Add(lista);
-            Button inserir = Botao("&Inserir"); inserir.Tag = "primaria";
-            Button cancelar = Botao("Cancelar"); cancelar.DialogResult = DialogResult.Cancel;
-            Controls.Add(miolo);
-            Controls.Add(Rodape(inserir, cancelar));
-            AcceptButton = inserir;
-            CancelButton = cancelar;
-            categoria.SelectedIndexChanged += (a, b) => Preencher();
-            busca.TextChanged += (a, b) => Preencher();
-            inserir.Click += (a, b) => Escolher();
-            lista.DoubleClick += (a, b) => Escolher();
-            if (categoria.Items.Count > 0) categoria.SelectedIndex = 0;
+            Preencher();
         }
 
-        private void Preencher()
-        {
-            lista.Items.Clear();
-            foreach (var e in catalogo.Search(categoria.SelectedItem as string, busca.Text)) lista.Items.Add(e);
-            if (lista.Items.Count > 0) lista.SelectedIndex = 0;
-        }
+        protected override IEnumerable<object> Itens(string categoria, string texto) { return catalogo.Search(categoria, texto); }
 
-        private void Escolher()
+        protected override void Escolher(object item)
         {
-            if (!(lista.SelectedItem is Emoji e)) return;
+            var e = (Emoji)item;
             SelectedGlyph = e.Glyph;
             SelectedDescription = e.Description;
-            DialogResult = DialogResult.OK;
         }
     }
 }

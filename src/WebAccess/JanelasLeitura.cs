@@ -142,58 +142,79 @@ namespace WebAccess
         public override string ToString() { return Nivel > 0 ? Texto + ", nível " + Nivel : Texto; }
     }
 
-    /// <summary>Lista dos elementos da página por tipo, filtrada pelo que se digita; Enter vai ao elemento.</summary>
-    internal sealed class JanelaElementos : FormularioBase
+    /// <summary>Escolher um item de uma lista: um grupo, um texto que filtra e a lista; Enter escolhe.</summary>
+    internal abstract class JanelaDeEscolha : FormularioBase
     {
-        private readonly List<ItemElemento> itens;
-        private readonly ComboBox tipo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 200, AccessibleName = "Tipo de elemento" };
-        private readonly TextBox filtro = new TextBox { Width = 300, AccessibleName = "Filtrar" };
-        private readonly ListBox lista = new ListBox { Width = 520, Height = 260, AccessibleName = "Elementos" };
-        public ItemElemento Escolhido { get; private set; }
+        private readonly ComboBox grupo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+        private readonly TextBox filtro = new TextBox { Width = 300 };
+        private readonly ListBox lista = new ListBox { Width = 440, Height = 250 };
 
-        public JanelaElementos(List<ItemElemento> itens)
+        protected JanelaDeEscolha(string titulo, string[] rotulos, string acao, IEnumerable<string> grupos)
         {
-            this.itens = itens;
-            Text = "Lista de elementos";
-            ClientSize = new Size(560, 420);
-            tipo.Items.AddRange(itens.Select(i => i.Tipo).Distinct().ToArray());
+            Text = titulo;
+            ClientSize = new Size(480, 420);
+            grupo.Items.AddRange(grupos.ToArray());
             var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
-            miolo.Controls.Add(new Label { Text = "&Tipo:", AutoSize = true });
-            miolo.Controls.Add(tipo);
-            miolo.Controls.Add(new Label { Text = "&Filtrar:", AutoSize = true });
-            miolo.Controls.Add(filtro);
-            miolo.Controls.Add(new Label { Text = "&Elementos:", AutoSize = true });
-            miolo.Controls.Add(lista);
-            Button ir = Botao("&Ir para"); ir.Tag = "primaria";
+            Control[] campos = { grupo, filtro, lista };
+            for (int i = 0; i < campos.Length; i++)
+            {
+                campos[i].AccessibleName = rotulos[i].Replace("&", "").TrimEnd(':');
+                miolo.Controls.Add(new Label { Text = rotulos[i], AutoSize = true });
+                miolo.Controls.Add(campos[i]);
+            }
+            Button escolher = Botao(acao); escolher.Tag = "primaria";
             Button cancelar = Botao("Cancelar"); cancelar.DialogResult = DialogResult.Cancel;
             Controls.Add(miolo);
-            Controls.Add(Rodape(ir, cancelar));
-            AcceptButton = ir;
+            Controls.Add(Rodape(escolher, cancelar));
+            AcceptButton = escolher;
             CancelButton = cancelar;
-            tipo.SelectedIndexChanged += (a, b) => Filtrar();
-            filtro.TextChanged += (a, b) => Filtrar();
-            ir.Click += (a, b) => Escolher();
-            lista.DoubleClick += (a, b) => Escolher();
-            if (tipo.Items.Count > 0) tipo.SelectedIndex = 0;
+            grupo.SelectedIndexChanged += (a, b) => Preencher();
+            filtro.TextChanged += (a, b) => Preencher();
+            escolher.Click += (a, b) => Confirmar();
+            lista.DoubleClick += (a, b) => Confirmar();
             Shown += delegate { lista.Focus(); };
         }
 
-        /// <summary>Os elementos do tipo escolhido cujo texto contém o filtro.</summary>
-        public void Filtrar()
+        /// <summary>Os itens do grupo escolhido que combinam com o texto digitado.</summary>
+        protected abstract IEnumerable<object> Itens(string grupo, string texto);
+        protected abstract void Escolher(object item);
+
+        protected void Preencher()
         {
-            string t = tipo.SelectedItem as string, f = filtro.Text.Trim();
+            if (grupo.SelectedIndex < 0 && grupo.Items.Count > 0) { grupo.SelectedIndex = 0; return; }
             lista.Items.Clear();
-            foreach (var i in itens.Where(i => i.Tipo == t && (f.Length == 0 || (i.Texto ?? "").IndexOf(f, StringComparison.CurrentCultureIgnoreCase) >= 0)))
-                lista.Items.Add(i);
+            lista.Items.AddRange(Itens(grupo.SelectedItem as string, filtro.Text).ToArray());
             if (lista.Items.Count > 0) lista.SelectedIndex = 0;
         }
 
-        private void Escolher()
+        private void Confirmar()
         {
-            Escolhido = lista.SelectedItem as ItemElemento;
-            if (Escolhido == null) return;
+            if (lista.SelectedItem == null) return;
+            Escolher(lista.SelectedItem);
             DialogResult = DialogResult.OK;
         }
+    }
+
+    /// <summary>Lista dos elementos da página por tipo, filtrada pelo que se digita; Enter vai ao elemento.</summary>
+    internal sealed class JanelaElementos : JanelaDeEscolha
+    {
+        private readonly List<ItemElemento> itens;
+        public ItemElemento Escolhido { get; private set; }
+
+        public JanelaElementos(List<ItemElemento> itens)
+            : base("Lista de elementos", new[] { "&Tipo:", "&Filtrar:", "&Elementos:" }, "&Ir para", itens.Select(i => i.Tipo).Distinct())
+        {
+            this.itens = itens;
+            Preencher();
+        }
+
+        protected override IEnumerable<object> Itens(string tipo, string filtro)
+        {
+            filtro = filtro.Trim();
+            return itens.Where(i => i.Tipo == tipo && (filtro.Length == 0 || (i.Texto ?? "").IndexOf(filtro, StringComparison.CurrentCultureIgnoreCase) >= 0));
+        }
+
+        protected override void Escolher(object item) { Escolhido = (ItemElemento)item; }
     }
 
     /// <summary>Ajuda > Sobre: nome, versão e o motor de páginas.</summary>
