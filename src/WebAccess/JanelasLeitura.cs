@@ -39,8 +39,27 @@ namespace WebAccess
         }
     }
 
+    /// <summary>Uma caixa de diálogo fixa: um texto, os campos e dois botões.</summary>
+    internal abstract class DialogoSimples : FormularioBase
+    {
+        protected void Montar(string titulo, Size tamanho, string texto, Button confirmar, Button cancelar, params Control[] campos)
+        {
+            Text = titulo;
+            ClientSize = tamanho;
+            FormBorderStyle = FormBorderStyle.FixedDialog;
+            MaximizeBox = false;
+            var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
+            miolo.Controls.Add(new Label { Text = texto, AutoSize = true, MaximumSize = new Size(tamanho.Width - 40, 0) });
+            miolo.Controls.AddRange(campos);
+            Controls.Add(miolo);
+            Controls.Add(Rodape(confirmar, cancelar));
+            AcceptButton = (string)confirmar.Tag == "primaria" ? confirmar : cancelar;
+            CancelButton = cancelar;
+        }
+    }
+
     /// <summary>Usuário e senha pedidos por um site (autenticação HTTP).</summary>
-    internal sealed class JanelaLogin : FormularioBase
+    internal sealed class JanelaLogin : DialogoSimples
     {
         private readonly TextBox usuario = new TextBox { Width = 360, AccessibleName = "Usuário" };
         private readonly TextBox senha = new TextBox { Width = 360, UseSystemPasswordChar = true, AccessibleName = "Senha" };
@@ -49,71 +68,39 @@ namespace WebAccess
 
         public JanelaLogin(string origem, string desafio)
         {
-            Text = "Entrar em " + origem;
-            ClientSize = new Size(420, 230);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
-            miolo.Controls.Add(new Label { Text = origem + " pede usuário e senha." + (string.IsNullOrEmpty(desafio) ? "" : " " + desafio), AutoSize = true, MaximumSize = new Size(380, 0) });
-            miolo.Controls.Add(new Label { Text = "&Usuário:", AutoSize = true });
-            miolo.Controls.Add(usuario);
-            miolo.Controls.Add(new Label { Text = "&Senha:", AutoSize = true });
-            miolo.Controls.Add(senha);
             Button ok = Botao("Entrar"); ok.DialogResult = DialogResult.OK; ok.Tag = "primaria";
             Button cancelar = Botao("Cancelar"); cancelar.DialogResult = DialogResult.Cancel;
-            Controls.Add(miolo);
-            Controls.Add(Rodape(ok, cancelar));
-            AcceptButton = ok;
-            CancelButton = cancelar;
+            Montar("Entrar em " + origem, new Size(420, 230), origem + " pede usuário e senha." + (string.IsNullOrEmpty(desafio) ? "" : " " + desafio), ok, cancelar,
+                new Label { Text = "&Usuário:", AutoSize = true }, usuario, new Label { Text = "&Senha:", AutoSize = true }, senha);
         }
     }
 
     /// <summary>Um site pede uma permissão: Permitir (Yes) ou Negar (No), e lembrar a escolha.</summary>
-    internal sealed class JanelaPermissao : FormularioBase
+    internal sealed class JanelaPermissao : DialogoSimples
     {
         private readonly CheckBox lembrar = new CheckBox { Text = "&Lembrar a escolha para este site", AutoSize = true };
         public bool Lembrar { get { return lembrar.Enabled && lembrar.Checked; } }
 
         public JanelaPermissao(string origem, string descricao, bool podeLembrar)
         {
-            Text = "Permissão pedida por " + origem;
-            ClientSize = new Size(460, 170);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
             lembrar.Enabled = podeLembrar;
-            var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
-            miolo.Controls.Add(new Label { Text = origem + " quer " + descricao + ".", AutoSize = true, MaximumSize = new Size(420, 0) });
-            miolo.Controls.Add(lembrar);
             Button permitir = Botao("&Permitir"); permitir.DialogResult = DialogResult.Yes;
             Button negar = Botao("&Negar"); negar.DialogResult = DialogResult.No; negar.Tag = "primaria";
-            Controls.Add(miolo);
-            Controls.Add(Rodape(permitir, negar));
-            AcceptButton = negar;
-            CancelButton = negar;
+            Montar("Permissão pedida por " + origem, new Size(460, 170), origem + " quer " + descricao + ".", permitir, negar, lembrar);
         }
     }
 
     /// <summary>As perguntas de sim ou não feitas na primeira abertura.</summary>
-    internal sealed class PerguntaAtivacao : FormularioBase
+    internal sealed class PerguntaAtivacao : DialogoSimples
     {
         private readonly CheckBox naoPerguntar = new CheckBox { Text = "&Não perguntar de novo", AutoSize = true };
         public bool NaoPerguntarDeNovo { get { return naoPerguntar.Checked; } }
 
         private PerguntaAtivacao(string titulo, string pergunta)
         {
-            Text = titulo;
-            ClientSize = new Size(520, 190);
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            var miolo = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14) };
-            miolo.Controls.Add(new Label { Text = pergunta, AutoSize = true, MaximumSize = new Size(480, 0) });
-            miolo.Controls.Add(naoPerguntar);
             Button sim = Botao("&Sim"); sim.DialogResult = DialogResult.Yes; sim.Tag = "primaria";
             Button nao = Botao("N&ão"); nao.DialogResult = DialogResult.No;
-            Controls.Add(miolo);
-            Controls.Add(Rodape(sim, nao));
-            AcceptButton = sim;
-            CancelButton = nao;
+            Montar(titulo, new Size(520, 190), pergunta, sim, nao, naoPerguntar);
         }
 
         public static PerguntaAtivacao FalaNativa()
