@@ -110,10 +110,12 @@ namespace WebAccess
     {
         readonly TextBox ultima = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill, TabStop = false, AccessibleName = "Explicação da última tecla" };
         DateTime ultimoEsc = DateTime.MinValue;
+        Keys presa = Keys.None;
         [System.Runtime.InteropServices.DllImport("user32.dll")] static extern short GetKeyState(int tecla);
         public JanelaTreinamento()
         {
             Text = "Treinamento de teclas de atalho"; ClientSize = new Size(720, 360); MinimumSize = new Size(480, 280);
+            KeyPreview = true;
             var instrucao = new Label { Dock = DockStyle.Top, AutoSize = false, Height = 96, Padding = new Padding(14, 12, 14, 4), Text = "Treinamento ativo. Pressione qualquer tecla ou combinação para ouvir o que ela faz no WebAccess; nada será executado. Para sair, pressione F12 ou Esc duas vezes seguidas." };
             ultima.Font = Tema.Fonte(2, FontStyle.Regular);
             var area = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14) }; area.Controls.Add(ultima);
@@ -123,9 +125,11 @@ namespace WebAccess
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             var tecla = keyData & Keys.KeyCode;
-            // Bit 30 of lParam is set when the key was already down, so auto-repeat from a held
-            // key is swallowed and each press is spoken only once.
-            if ((msg.LParam.ToInt64() & 0x40000000) != 0) return true;
+            // A held key repeats its key-down with no key-up between, so auto-repeat is swallowed
+            // and each press is spoken only once (the Mono runtime marks every press as repeated
+            // in bit 30 of lParam, so the press is tracked here).
+            if (keyData == presa) return true;
+            presa = keyData;
             if (keyData == Keys.F12) { App.Atual.Anunciar("Treinamento encerrado.", true); Close(); return true; }
             if (keyData == Keys.Escape)
             {
@@ -164,6 +168,7 @@ namespace WebAccess
             }
             base.WndProc(ref m);
         }
+        protected override void OnKeyUp(KeyEventArgs e) { presa = Keys.None; base.OnKeyUp(e); }
         void Mostrar(string texto) { ultima.Text = texto; App.Atual.Anunciar(texto, true); }
     }
 
