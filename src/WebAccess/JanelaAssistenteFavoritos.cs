@@ -8,8 +8,8 @@ using System.Windows.Forms;
 namespace WebAccess
 {
     /// <summary>
-    /// Organiza os favoritos: leva as pastas importadas para a barra e para Outros favoritos, tira
-    /// os repetidos pelo endereço e apaga as pastas vazias, guardando antes uma cópia.
+    /// Organiza os favoritos (os importados já chegam à barra e a Outros favoritos pelo Importador):
+    /// tira os repetidos pelo endereço e apaga as pastas vazias, guardando antes uma cópia.
     /// </summary>
     internal sealed class JanelaAssistenteFavoritos : FormularioBase
     {
