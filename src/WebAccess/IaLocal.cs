@@ -208,14 +208,19 @@ namespace WebAccess
         {
             return Task.Run(() =>
             {
-                try { if (servidor != null && !servidor.HasExited) servidor.Kill(); } catch (Exception) { }
+                PararServidor();
                 if (Directory.Exists(Pastas.IaUsuario)) Directory.Delete(Pastas.IaUsuario, true);
             });
         }
 
-        public void Dispose()
+        private void PararServidor()
         {
             try { if (servidor != null && !servidor.HasExited) servidor.Kill(); } catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            PararServidor();
             http.Dispose();
         }
     }

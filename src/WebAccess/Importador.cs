@@ -54,7 +54,7 @@ namespace WebAccess
             var outros = Favorito.NovaPasta("");
             if (perfil.Firefox) LerFirefox(perfil, barra, outros); else LerChromium(perfil, barra, outros);
             var dados = App.Atual.Dados;
-            var existentes = new HashSet<string>(dados.Favoritos.Barra.TodosOsLinks().Concat(dados.Favoritos.Outros.TodosOsLinks()).Select(f => DadosNavegacao.NormalizarEndereco(f.Url)));
+            var existentes = new HashSet<string>(dados.Favoritos.TodosOsLinks().Select(f => DadosNavegacao.NormalizarEndereco(f.Url)));
             int repetidos = 0, novos = 0;
             Juntar(dados.Favoritos.Barra, barra, existentes, ref novos, ref repetidos);
             Juntar(dados.Favoritos.Outros, outros, existentes, ref novos, ref repetidos);

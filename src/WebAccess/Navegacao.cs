@@ -29,6 +29,9 @@ namespace WebAccess
     {
         public Favorito Barra { get; set; } = Favorito.NovaPasta("Barra de favoritos");
         public Favorito Outros { get; set; } = Favorito.NovaPasta("Outros favoritos");
+
+        /// <summary>Os links da barra e depois os dos outros favoritos.</summary>
+        public IEnumerable<Favorito> TodosOsLinks() { return Barra.TodosOsLinks().Concat(Outros.TodosOsLinks()); }
     }
 
     internal sealed class ItemHistorico
@@ -81,8 +84,7 @@ namespace WebAccess
         public void RegistrarVisita(string endereco, string titulo)
         {
             if (string.IsNullOrEmpty(endereco) || endereco == "about:blank" || Enderecos.Interno(endereco)) return;
-            string chave = NormalizarEndereco(endereco);
-            var item = Historico.Itens.FirstOrDefault(i => NormalizarEndereco(i.Url) == chave);
+            var item = ItemDe(endereco);
             if (item != null) Historico.Itens.Remove(item);
             else item = new ItemHistorico { Url = endereco };
             item.Visita = DateTime.Now;
@@ -95,9 +97,14 @@ namespace WebAccess
         public void AtualizarTitulo(string endereco, string titulo)
         {
             if (string.IsNullOrWhiteSpace(titulo)) return;
-            string chave = NormalizarEndereco(endereco);
-            var item = Historico.Itens.FirstOrDefault(i => NormalizarEndereco(i.Url) == chave);
+            var item = ItemDe(endereco);
             if (item != null) item.Titulo = titulo;
+        }
+
+        private ItemHistorico ItemDe(string endereco)
+        {
+            string chave = NormalizarEndereco(endereco);
+            return Historico.Itens.FirstOrDefault(i => NormalizarEndereco(i.Url) == chave);
         }
 
         public void LimparHistorico()
@@ -125,7 +132,7 @@ namespace WebAccess
         /// <summary>Sugestões da barra de endereço: os favoritos e as páginas visitadas.</summary>
         public string[] SugestoesEndereco()
         {
-            return Favoritos.Barra.TodosOsLinks().Concat(Favoritos.Outros.TodosOsLinks()).Select(f => f.Url)
+            return Favoritos.TodosOsLinks().Select(f => f.Url)
                 .Concat(Historico.Itens.Select(i => i.Url)).Where(u => !string.IsNullOrEmpty(u)).Distinct().ToArray();
         }
 
@@ -133,7 +140,7 @@ namespace WebAccess
         {
             if (string.IsNullOrEmpty(endereco)) return null;
             string chave = NormalizarEndereco(endereco);
-            return Favoritos.Barra.TodosOsLinks().Concat(Favoritos.Outros.TodosOsLinks()).FirstOrDefault(f => NormalizarEndereco(f.Url) == chave);
+            return Favoritos.TodosOsLinks().FirstOrDefault(f => NormalizarEndereco(f.Url) == chave);
         }
 
         public bool EhFavorito(string endereco) { return EncontrarFavorito(endereco) != null; }
