@@ -122,6 +122,9 @@ namespace CorretorOrtografico
         {
             // Attaching the same box twice is a no-op.
             if (!Eligible(box) || bindings.Any(existing => ReferenceEquals(existing.Box, box))) return;
+            // The spelling entries go into the ContextMenuStrip, which a legacy ContextMenu would
+            // hide (Mono gives every text box one of its own).
+            box.ContextMenu = null;
             var binding = new Binding { Box = box, Menu = box.ContextMenuStrip };
             // Boxes without a menu get an owned one with the standard edit commands; only owned
             // menus are disposed on Detach.

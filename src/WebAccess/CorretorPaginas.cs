@@ -44,12 +44,7 @@ namespace WebAccess
         public static bool Ligado { get { return Corretor.Available; } }
 
         /// <summary>Liga a conferência ao campo de texto do programa, com as sugestões no menu dele.</summary>
-        public static void Anexar(TextBoxBase campo)
-        {
-            // O Mono dá aos campos um menu próprio (ContextMenu), que encobriria o do corretor; no Windows ele já é nulo.
-            campo.ContextMenu = null;
-            Corretor.Attach(campo);
-        }
+        public static void Anexar(TextBoxBase campo) { Corretor.Attach(campo); }
 
         /// <summary>Palavra terminada num campo da página: avisa quando está errada.</summary>
         public static void PalavraDigitada(string palavra)
